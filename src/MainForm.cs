@@ -428,8 +428,8 @@ namespace CleanupIDS
                                         string val = inproc.GetValue(null) as string;
                                         if (!string.IsNullOrEmpty(val) && val.IndexOf(installPath, StringComparison.OrdinalIgnoreCase) >= 0)
                                         {
-                                            Log("Deleting HKCR\\\\CLSID\\\\" + sk + " - points to:" + val);
-                                            TryDeleteRegistryTree("CLSID\\\\" + sk, Registry.ClassesRoot);
+                                            Log("Deleting HKCR\\CLSID\\" + sk + " - points to:" + val);
+                                            TryDeleteRegistryTree("CLSID\\" + sk, Registry.ClassesRoot);
                                         }
                                     }
                                 }

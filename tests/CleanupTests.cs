@@ -126,6 +126,18 @@ namespace CleanupIDS.Tests
         }
 
         [Fact]
+        public void RegistryStep_DeletesTheClsidThatPointsIntoTheInstallFolder()
+        {
+            SetValue(Registry.ClassesRoot, @"CLSID\{11111111-0000-0000-0000-000000000001}\InprocServer32", "", InstallPath + @"\Runtime\Foo.dll");
+            SetValue(Registry.ClassesRoot, @"CLSID\{11111111-0000-0000-0000-000000000002}\InprocServer32", "", @"C:\Other\Bar.dll");
+
+            Call("CleanRegistryKeysReferencingInstallPath");
+
+            Assert.False(Exists(Registry.ClassesRoot, @"CLSID\{11111111-0000-0000-0000-000000000001}"));
+            Assert.True(Exists(Registry.ClassesRoot, @"CLSID\{11111111-0000-0000-0000-000000000002}"));
+        }
+
+        [Fact]
         public void Cancel_StopsTheRunAfterTheFirstStep()
         {
             Directory.CreateDirectory(InstallPath);
