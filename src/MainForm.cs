@@ -26,6 +26,7 @@ namespace CleanupIDS
         /// </summary>
         private volatile bool cancelRequested = false;
         private string logPath;
+        private string backupsFolder;
 
         public MainForm()
         {
@@ -33,6 +34,8 @@ namespace CleanupIDS
             // The log file sits beside the executable, so the folder the tool runs from must be
             // writable. Write failures are ignored in Log.
             logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CleanupIDS.log");
+            // Registry keys are exported here before they are deleted.
+            backupsFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RegistryBackups");
             worker = new BackgroundWorker();
             // Cancellation is cooperative. The worker checks cancelRequested itself, and each long
             // loop checks it per item.
@@ -391,11 +394,11 @@ namespace CleanupIDS
         {
             var roots = new List<Tuple<RegistryKey, string>>();
             // A root that fails to open yields null and is skipped below.
-            roots.Add(Tuple.Create(Registry.LocalMachine.OpenSubKey(@"SOFTWARE", writable:true), @"HKLM\\SOFTWARE"));
-            roots.Add(Tuple.Create(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\Wow6432Node", writable:true), @"HKLM\\SOFTWARE\\Wow6432Node"));
+            roots.Add(Tuple.Create(Registry.LocalMachine.OpenSubKey(@"SOFTWARE", writable:true), @"HKLM\SOFTWARE"));
+            roots.Add(Tuple.Create(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\Wow6432Node", writable:true), @"HKLM\SOFTWARE\Wow6432Node"));
             // Only the current user's hive is scanned. Other profiles on the machine are
             // untouched.
-            roots.Add(Tuple.Create(Registry.CurrentUser.OpenSubKey(@"SOFTWARE", writable:true), @"HKCU\\SOFTWARE"));
+            roots.Add(Tuple.Create(Registry.CurrentUser.OpenSubKey(@"SOFTWARE", writable:true), @"HKCU\SOFTWARE"));
 
             foreach (var r in roots)
             {
@@ -506,8 +509,9 @@ namespace CleanupIDS
 
                                 try
                                 {
-                                    // Deleted through the parent while the child handle is still
-                                    // open. No export or backup is taken first.
+                                    // Exported first, then deleted through the parent while the
+                                    // child handle is still open.
+                                    BackupRegistryKey(keyPathDisplay, backupsFolder);
                                     rootKey.DeleteSubKeyTree(sk, throwOnMissingSubKey: false);
                                     Log("Deleted registry key: " + keyPathDisplay);
                                 }
@@ -536,6 +540,7 @@ namespace CleanupIDS
         {
             try
             {
+                Directory.CreateDirectory(backupsFolder);
                 string safe = keyPathDisplay.Replace("\\", "_").Replace(":", "").Replace(" ", "_");
                 string outFile = Path.Combine(backupsFolder, safe + ".reg");
                 var psi = new ProcessStartInfo("reg.exe");

@@ -21,6 +21,7 @@ namespace CleanupIDS.Tests
         const string InstallPath = @"C:\Program Files (x86)\Ford Motor Company\IDS";
         static readonly string RegistryStore = Path.Combine(Path.GetTempPath(), "CleanupIDS.Tests.registry." + Guid.NewGuid());
         static readonly string LogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CleanupIDS.log");
+        static readonly string BackupsFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RegistryBackups");
 
         readonly string folder = Path.Combine(Path.GetTempPath(), "CleanupIDS.Tests." + Guid.NewGuid());
         readonly string previousFolder = Environment.CurrentDirectory;
@@ -51,6 +52,7 @@ namespace CleanupIDS.Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Test Default Value", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Test Bystander", false);
             File.Delete(LogPath);
+            if (Directory.Exists(BackupsFolder)) Directory.Delete(BackupsFolder, true);
         }
 
         void Call(string method, params object[] args)
@@ -135,6 +137,18 @@ namespace CleanupIDS.Tests
 
             Assert.False(Exists(Registry.ClassesRoot, @"CLSID\{11111111-0000-0000-0000-000000000001}"));
             Assert.True(Exists(Registry.ClassesRoot, @"CLSID\{11111111-0000-0000-0000-000000000002}"));
+        }
+
+        [Fact]
+        public void RegistryStep_ExportsAKeyBeforeDeletingIt()
+        {
+            SetValue(Registry.LocalMachine, @"SOFTWARE\Vendor", "InstallDir", InstallPath);
+
+            Call("CleanRegistryKeysReferencingInstallPath");
+
+            Assert.False(Exists(Registry.LocalMachine, @"SOFTWARE\Vendor"));
+            string backup = File.ReadAllText(Assert.Single(Directory.GetFiles(BackupsFolder, "*.reg")));
+            Assert.Contains("\"InstallDir\"=\"" + InstallPath.Replace(@"\", @"\\") + "\"", backup);
         }
 
         [Fact]
