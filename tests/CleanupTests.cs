@@ -80,8 +80,8 @@ namespace CleanupIDS.Tests
             string runtime = Path.Combine(folder, InstallPath, "Runtime");
             Directory.CreateDirectory(runtime);
             File.Copy("/bin/sleep", Path.Combine(runtime, "sleep"));
-            // Mono's Process.Start turns backslashes in a program's path into slashes, so sh starts
-            // the copy, given its path as $0.
+            // Mono's Process.Start finds no program whose path holds backslashes, so sh starts the
+            // copy, given its path as $0.
             sleeper = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"exec \\\"$0\\\" 600\" \"" + Path.Combine(runtime, "sleep") + "\"") { UseShellExecute = false });
             SpinWait.SpinUntil(() => Process.GetProcessById(sleeper.Id).MainModule.FileName.EndsWith("sleep"), 5000);
             string readOnly = Path.Combine(folder, InstallPath, "ReadOnly.txt");
