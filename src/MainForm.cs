@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Threading;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace CleanupIDS
@@ -466,11 +467,12 @@ namespace CleanupIDS
                         {
                             if (key == null) continue;
                             bool foundReference = false;
-                            // Any child whose name contains "Ford" or "IDS", matched
-                            // case-insensitively, is marked for deletion even when its values do
-                            // not mention the install path. The name test alone is enough.
-                            if (sk.IndexOf("Ford", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                sk.IndexOf("IDS", StringComparison.OrdinalIgnoreCase) >= 0)
+                            // A child named after one of the install path's folders, "Ford Motor
+                            // Company" or "IDS", matched case-insensitively, is marked for deletion
+                            // even when its values do not mention the install path. The name test
+                            // alone is enough.
+                            if (sk.Equals("Ford Motor Company", StringComparison.OrdinalIgnoreCase) ||
+                                sk.Equals("IDS", StringComparison.OrdinalIgnoreCase))
                             {
                                 foundReference = true;
                             }
@@ -772,7 +774,7 @@ namespace CleanupIDS
                         }
                     }
 
-                    // --- Clean uninstall entries for IDS (safe: match DisplayName containing "IDS")
+                    // --- Clean uninstall entries for IDS (safe: match DisplayName naming "IDS" as a word)
                     var uninstallRoots = new[]
                     {
                         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall",
@@ -800,8 +802,8 @@ namespace CleanupIDS
                                             // A value of another type counts as missing.
                                             string displayName = usubkey.GetValue("DisplayName") as string;
                                             string publisher = usubkey.GetValue("Publisher") as string;
-                                            // SAFETY: only act if DisplayName contains "IDS" (and Publisher contains Ford Motor Company or is missing)
-                                            if (!string.IsNullOrEmpty(displayName) && displayName.IndexOf("IDS", StringComparison.OrdinalIgnoreCase) >= 0)
+                                            // SAFETY: only act if DisplayName names "IDS" as a word (and Publisher contains Ford Motor Company or is missing)
+                                            if (!string.IsNullOrEmpty(displayName) && Regex.IsMatch(displayName, @"\bIDS\b", RegexOptions.IgnoreCase))
                                             {
                                                 if (string.IsNullOrEmpty(publisher) || publisher.IndexOf("Ford Motor Company", StringComparison.OrdinalIgnoreCase) >= 0)
                                                 {

@@ -89,7 +89,8 @@ namespace CleanupIDS.Tests
             File.SetAttributes(readOnly, FileAttributes.ReadOnly);
             File.WriteAllText(Path.Combine(folder, "Desktop", "IDS.lnk"), "L\0\0\0" + InstallPath + @"\IDS.exe");
             File.WriteAllText(Path.Combine(folder, "Desktop", "Other.lnk"), "L\0\0\0" + @"C:\Other\Other.exe");
-            SetValue(Registry.LocalMachine, @"SOFTWARE\Ford Diagnostics", "Version", "1");
+            SetValue(Registry.LocalMachine, @"SOFTWARE\Ford Motor Company\IDS", "Version", "1");
+            SetValue(Registry.LocalMachine, @"SOFTWARE\Kids Games", "Level", "3");
             SetValue(Registry.LocalMachine, @"SOFTWARE\Vendor", "InstallDir", InstallPath + @"\Runtime");
             SetValue(Registry.LocalMachine, @"SOFTWARE\Bystander", "InstallDir", @"C:\Other");
             SetValue(Registry.CurrentUser, @"SOFTWARE\Test Default Value", "", InstallPath);
@@ -103,13 +104,15 @@ namespace CleanupIDS.Tests
             SetValue(Registry.LocalMachine, uninstall + "NoPublisher", "DisplayName", "IDS Runtime");
             SetValue(Registry.LocalMachine, uninstall + "Other", "DisplayName", "IDS Viewer");
             SetValue(Registry.LocalMachine, uninstall + "Other", "Publisher", "Another Company");
+            SetValue(Registry.LocalMachine, uninstall + "Solids", "DisplayName", "Solids Modeler");
 
             RunWorker();
 
             Assert.True(sleeper.HasExited);
             Assert.False(Directory.Exists(InstallPath));
             Assert.Equal(new[] { "Other.lnk" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(folder, "Desktop")), Path.GetFileName));
-            Assert.False(Exists(Registry.LocalMachine, @"SOFTWARE\Ford Diagnostics"));
+            Assert.False(Exists(Registry.LocalMachine, @"SOFTWARE\Ford Motor Company"));
+            Assert.True(Exists(Registry.LocalMachine, @"SOFTWARE\Kids Games"));
             Assert.False(Exists(Registry.LocalMachine, @"SOFTWARE\Vendor"));
             Assert.True(Exists(Registry.LocalMachine, @"SOFTWARE\Bystander"));
             Assert.False(Exists(Registry.CurrentUser, @"SOFTWARE\Test Default Value"));
@@ -120,6 +123,7 @@ namespace CleanupIDS.Tests
             Assert.False(Exists(Registry.LocalMachine, uninstall + "Ford"));
             Assert.False(Exists(Registry.LocalMachine, uninstall + "NoPublisher"));
             Assert.True(Exists(Registry.LocalMachine, uninstall + "Other"));
+            Assert.True(Exists(Registry.LocalMachine, uninstall + "Solids"));
             Assert.Equal(90, Progress);
             string log = File.ReadAllText(LogPath);
             foreach (var step in new[] { "Shutting down IDS applications...", "Deleting IDS Files...", "Deleting IDS Shortcuts...",
