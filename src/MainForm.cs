@@ -245,6 +245,7 @@ namespace CleanupIDS
             {
                 Process[] procs = Process.GetProcesses();
                 foreach (Process p in procs)
+                using (p)
                 {
                     if (cancelRequested) break;
                     string path = null;
@@ -377,7 +378,10 @@ namespace CleanupIDS
                                 File.Delete(f);
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            Log("DeleteShortcutsReferencingInstallPath: " + f + ": " + ex.Message);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -405,13 +409,14 @@ namespace CleanupIDS
             {
                 if (r.Item1 == null) continue;
                 ScanAndDeleteIfReferencesInstallPath(r.Item1, r.Item2);
+                r.Item1.Dispose();
             }
 
             try
             {
                 using (RegistryKey root = Registry.ClassesRoot)
                 {
-                    RegistryKey clsid = root.OpenSubKey("CLSID");
+                    using (RegistryKey clsid = root.OpenSubKey("CLSID"))
                     if (clsid != null)
                     {
                         string[] subKeys = clsid.GetSubKeyNames();
